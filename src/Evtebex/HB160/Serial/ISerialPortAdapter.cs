@@ -1,0 +1,25 @@
+/*
+ * Abstracts a serial port that can be opened, closed, read into a buffer, written from a buffer,
+ * and disposed.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics.CodeAnalysis;
+using System.IO.Ports;
+
+
+namespace Evtebex.HB160.Serial
+{
+    internal interface ISerialPortAdapter: IDisposable
+    {
+        bool IsOpen { get; }
+
+        void Open();
+
+        void Close();
+
+        int Read(byte[] buffer, int offset, int count);
+
+        void Write(byte[] buffer, int offset, int count);
+    }
+}
