@@ -70,10 +70,10 @@ namespace Evtebex.HB160.Fingerprint
 
         public void Write(FingerprintLogLevel level, string category, string message, Exception exception = null)
         {
-            // The Off level is dropped, and so is any level whose enum value is greater than
+            // The None level is dropped, and so is any level whose enum value is greater than
             // MinimumLevel. With the default Info threshold, only levels at or below Info are
             // kept.
-            if (!Enabled || level == FingerprintLogLevel.Off || level > MinimumLevel) return;
+            if (!Enabled || level == FingerprintLogLevel.None || level > MinimumLevel) return;
             lock (gate) queue.Enqueue(new FingerprintLogEntry(level, category, message, exception, Thread.CurrentThread.ManagedThreadId));
         }
 

@@ -114,7 +114,7 @@ namespace Evtebex.HB160.Fingerprint
             {
                 AttachTransport(m_transport);
                 m_device = new FingerprintDevice(m_transport, uint.MaxValue);
-                m_device.AutoIdentifyMonitor.ScheduleCallback = PostToUnityMainThread;
+                m_device.AutoIdentifyMonitor.Dispatcher = PostToUnityMainThread;
             }
         }
 

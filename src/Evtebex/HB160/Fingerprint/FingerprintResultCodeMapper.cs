@@ -1,6 +1,6 @@
 /*
  * Converts a raw confirmation byte to FingerprintConfirmationCode and maps any value the enum does
- * not define to UnknownResponse.
+ * not define to Unknown.
  */
 using System;
 
@@ -12,7 +12,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             return Enum.IsDefined(typeof(FingerprintConfirmationCode), rawConfirmationCode)
                 ? (FingerprintConfirmationCode)rawConfirmationCode
-                : FingerprintConfirmationCode.UnknownResponse;
+                : FingerprintConfirmationCode.Unknown;
         }
     }
 }

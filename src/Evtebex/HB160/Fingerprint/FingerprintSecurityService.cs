@@ -47,12 +47,12 @@ public sealed class FingerprintSecurityService : FingerprintDeviceServiceBase
     /// <summary>
     /// 以密文方式存储模板；<paramref name="parameters"/> 为 null 时按空参数发送。
     /// </summary>
-    public Task<FingerprintResult<FingerprintPacket>> StoreTemplateAsync(byte[] parameters, CancellationToken cancellationToken = default) => ExecuteAsync(FingerprintCommand.StoreTemplateCiphertext, parameters ?? Array.Empty<byte>(), TimeSpan.FromSeconds(60), cancellationToken);
+    public Task<FingerprintResult<FingerprintPacket>> StoreTemplateAsync(byte[] parameters, CancellationToken cancellationToken = default) => ExecuteAsync(FingerprintCommand.SecurityStoreTemplate, parameters ?? Array.Empty<byte>(), TimeSpan.FromSeconds(60), cancellationToken);
 
     /// <summary>
     /// 以密文方式搜索；<paramref name="parameters"/> 为 null 时按空参数发送。
     /// </summary>
-    public Task<FingerprintResult<FingerprintPacket>> SearchAsync(byte[] parameters, CancellationToken cancellationToken = default) => ExecuteAsync(FingerprintCommand.SearchCiphertext, parameters ?? Array.Empty<byte>(), TimeSpan.FromSeconds(60), cancellationToken);
+    public Task<FingerprintResult<FingerprintPacket>> SearchAsync(byte[] parameters, CancellationToken cancellationToken = default) => ExecuteAsync(FingerprintCommand.SecuritySearch, parameters ?? Array.Empty<byte>(), TimeSpan.FromSeconds(60), cancellationToken);
 
     /// <summary>
     /// 发送无参数命令，并把响应转换为成功或失败。

@@ -98,7 +98,7 @@ namespace Evtebex.HB160.Fingerprint
 
             // Every later step uses this snapshot, including the value stored in openOptions that
             // Matches compares against.
-            options = options.Snapshot();
+            options = options.CopyValidated();
             await lifecycle.WaitAsync( cancellationToken ).ConfigureAwait( continueOnCapturedContext: false );
             try
             {
@@ -260,9 +260,9 @@ namespace Evtebex.HB160.Fingerprint
                 throw new InvalidOperationException( "串口当前未打开。" );
             }
 
-            await current.SendAsync( data, cancellationToken, onWriteStarted )
+            await current.EnqueueSend( data, cancellationToken, onWriteStarted )
                 .ConfigureAwait( continueOnCapturedContext: false );
-            // A cancellation observed after SendAsync returns still surfaces as an exception, even
+            // A cancellation observed after EnqueueSend returns still surfaces as an exception, even
             // though the data may already have been written.
             cancellationToken.ThrowIfCancellationRequested();
         }

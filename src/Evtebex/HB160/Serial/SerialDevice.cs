@@ -33,7 +33,7 @@ namespace Evtebex.HB160.Serial
         /// Called once per connection attempt, so every reconnect works with a new transport
         /// instance.
         /// </summary>
-        private readonly Func<ISerialTransport> adapterFactory;
+        private readonly Func<ISerialPortAdapter> adapterFactory;
         private readonly string deviceId;
         /// <summary>
         /// pendingSendCount mirrors the queue length so MaxPendingSendCount can be checked without
@@ -96,7 +96,7 @@ namespace Evtebex.HB160.Serial
         }
 
         // 通过此构造注入适配器工厂，不创建真实 SerialPort。
-        internal SerialDevice(SerialDeviceOptions options, Func<ISerialTransport> adapterFactory)
+        internal SerialDevice(SerialDeviceOptions options, Func<ISerialPortAdapter> adapterFactory)
         {
             this.options = (options ?? throw new ArgumentNullException(nameof(options))).CopyValidated();
             this.adapterFactory = adapterFactory ?? throw new ArgumentNullException(nameof(adapterFactory));
@@ -401,7 +401,7 @@ namespace Evtebex.HB160.Serial
         {
             // Declared outside the loops so the catch and finally blocks can close whatever
             // transport is still open.
-            ISerialTransport adapter = null;
+            ISerialPortAdapter adapter = null;
             var wasConnected = false;
             // One buffer is reused for every read; each received event gets its own copy of the
             // bytes read.
@@ -601,7 +601,7 @@ namespace Evtebex.HB160.Serial
         /// Drains every queued request before returning to reads; a failed write completes that
         /// request with the exception and rethrows so WorkerLoop reconnects.
         /// </summary>
-        private void ProcessSendQueue(ISerialTransport adapter)
+        private void ProcessSendQueue(ISerialPortAdapter adapter)
         {
             while (!IsThreadStopRequested())
             {
@@ -776,7 +776,7 @@ namespace Evtebex.HB160.Serial
             }
         }
 
-        private void CloseQuietly(ref ISerialTransport adapter)
+        private void CloseQuietly(ref ISerialPortAdapter adapter)
         {
             if (adapter == null)
                 return;
@@ -865,6 +865,34 @@ namespace Evtebex.HB160.Serial
                         completion.TrySetCanceled();
                 }
             }
+
+            /// <summary>
+            /// Returns false for a request that has already completed; otherwise runs the
+            /// write-started callback, and a callback that throws OperationCanceledException
+            /// completes the request as cancelled so it is not written.
+            /// </summary>
+            internal bool TryStart()
+            {
+                lock (attemptGate)
+                {
+                    if (completion.Task.IsCompleted)
+                        return false;
+                    try
+                    {
+                        completedCallback?.Invoke();
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        completion.TrySetCanceled();
+                        return false;
+                    }
+
+                    started = true;
+                    return true;
+                }
+            }
+
+            public void Dispose() => registration.Dispose();
         }
     }
 }

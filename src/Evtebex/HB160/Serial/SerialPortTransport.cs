@@ -1,5 +1,5 @@
 /*
- * Wraps System.IO.Ports.SerialPort behind ISerialTransport for SerialDevice, which creates one
+ * Wraps System.IO.Ports.SerialPort behind ISerialPortAdapter for SerialDevice, which creates one
  * instance per connection attempt and disposes it on disconnect. The constructor only configures
  * the port; it is opened by Open on the worker.
  */
@@ -9,7 +9,7 @@ using System.IO.Ports;
 namespace Evtebex.HB160.Serial
 {
     /// <summary>基于 .NET 的生产实现，保证所有硬件操作都来自后台 SerialDevice Worker。</summary>
-    internal sealed class SerialPortTransport : ISerialTransport, IDisposable
+    internal sealed class SerialPortTransport : ISerialPortAdapter, IDisposable
     {
         private readonly SerialPort serialPort;
 
