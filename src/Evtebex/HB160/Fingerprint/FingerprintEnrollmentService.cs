@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -30,7 +31,7 @@ public sealed class FingerprintEnrollmentService : FingerprintDeviceServiceBase
     /// <summary>
     /// 下载模板数据；<paramref name="templateData"/> 为 null 时按空数据发送。
     /// </summary>
-    public Task<FingerprintResult<FingerprintPacket>> DownloadTemplateAsync(byte bufferId, byte[] templateData, CancellationToken cancellationToken = default) => ExecuteAsync(FingerprintCommand.DownloadTemplate, templateData ?? Array.Empty<byte>(), TimeSpan.FromSeconds(60), cancellationToken);
+    public Task<FingerprintResult<FingerprintPacket>> DownloadTemplateAsync(byte bufferId, byte[] templateData, CancellationToken cancellationToken = default) => ExecuteAsync(FingerprintCommand.DownloadTemplate, (templateData ?? Array.Empty<byte>()).Prepend(bufferId).ToArray(), TimeSpan.FromSeconds(60), cancellationToken);
 
     /// <summary>
     /// 自动注册指纹到指定页号。

@@ -206,6 +206,16 @@ namespace Evtebex.HB160.Fingerprint
             }
         }
 
+        /// <summary>
+        /// Unity's frame method: delivers the queued callbacks and log entries on the thread that
+        /// attached the manager.
+        /// </summary>
+        private void Update()
+        {
+            FingerprintApi.DrainPendingActions();
+            FingerprintApi.Logger.Flush();
+        }
+
         private void OnDestroy()
         {
             FingerprintApi.DrainPendingActions();
