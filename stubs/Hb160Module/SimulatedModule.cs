@@ -41,8 +41,8 @@ namespace Hb160Module
             for (int page = 0; page < NotepadPageCount; page++) m_notepad[page] = new byte[32];
         }
 
-        /// <summary>模块当前地址；应答从这个地址发出。</summary>
-        public uint Address { get; private set; } = 0xFFFFFFFF;
+        /// <summary>模块当前地址；应答从这个地址发出。出厂时由宿主设定，之后由 SetDeviceAddress 修改。</summary>
+        public uint Address { get; set; } = 0xFFFFFFFF;
 
         /// <summary>
         /// Appends bytes read from the line and returns the acknowledge packets for every complete
