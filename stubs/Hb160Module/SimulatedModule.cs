@@ -106,16 +106,11 @@ namespace Hb160Module
                     int score = Score(m_charBuffers[p[0]], m_charBuffers[p[1]]);
                     return score >= 50 * m_securityLevel ? One(0x00, Word(score)) : One(0x08, Word(score));
                 }
-                case 0x04: // Search: level, start page, page count
-                case 0x3E: // SearchCurrentFingerprint
-                {
-                    if (command == 0x04 && p.Length < 5) return One(0x01);
-                    byte[] feature = command == 0x04 ? m_charBuffers[1] : Feature();
-                    var found = command == 0x04
-                        ? Search(feature, p[0], (p[1] << 8) | p[2], (p[3] << 8) | p[4])
-                        : Search(feature, m_securityLevel, 0xFFFF, 0);
-                    return found == null ? One(0x09) : One(0x00, Word(found.Value.page), Word(found.Value.score));
-                }
+                case 0x04: // Search: level, start page, page count, over char buffer 1
+                    if (p.Length < 5) return One(0x01);
+                    return Found(Search(m_charBuffers[1], p[0], (p[1] << 8) | p[2], (p[3] << 8) | p[4]));
+                case 0x3E: // SearchCurrentFingerprint: the image on the sensor over the whole library
+                    return Found(Search(Feature(), m_securityLevel, 0xFFFF, 0));
                 case 0x05: // GenerateTemplate merges both char buffers
                     if (m_charBuffers[1] == null || Score(m_charBuffers[1], m_charBuffers[2]) < 50 * m_securityLevel) return One(0x0A);
                     m_charBuffers[2] = m_charBuffers[1];
@@ -310,6 +305,9 @@ namespace Hb160Module
 
             return best;
         }
+
+        private static IEnumerable<byte[]> Found((int page, int score)? found) =>
+            found == null ? One(0x09) : One(0x00, Word(found.Value.page), Word(found.Value.score));
 
         private byte[] Feature() => SHA256.HashData(m_image);
 
