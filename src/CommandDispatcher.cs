@@ -492,7 +492,7 @@ internal sealed class CommandDispatcher : IDisposable
                         return InvalidateTransportView(pending);
                     }
 
-                    return FinishCallerCancellation(callerCancellation, deadline);
+                    return FinishCallerCancellation(callerCancellation, deadline, session);
                 }
                 catch (Exception ex)
                 {
@@ -591,7 +591,7 @@ internal sealed class CommandDispatcher : IDisposable
             return;
         }
 
-        if (result != null)
+        if (completion != null)
         {
             FingerprintApi.Logger.Command(
                 result.Success ? FingerprintLogLevel.Info : FingerprintLogLevel.Warning,
@@ -725,7 +725,8 @@ internal sealed class CommandDispatcher : IDisposable
 
     private FingerprintResult<FingerprintPacket> FinishCallerCancellation(
         CancellationToken cancellationToken,
-        long deadline)
+        long deadline,
+        int session)
     {
         if (cancellationToken.IsCancellationRequested)
         {
@@ -746,6 +747,11 @@ internal sealed class CommandDispatcher : IDisposable
             if (state == ExecutorState.Disposed)
             {
                 return FingerprintResult<FingerprintPacket>.Cancelled("命令执行器已释放。");
+            }
+            // Still ready in the same session: the stop came from a cancel-all, not a close.
+            if (state == ExecutorState.Ready && session == generation)
+            {
+                return FingerprintResult<FingerprintPacket>.Cancelled("命令在写入前取消。");
             }
         }
 

@@ -368,13 +368,13 @@ internal sealed class FingerprintModule : IDisposable
         var parameters = response.Data!.Parameters;
         // The predicate only checked the first byte, so a completing packet can still be too
         // short. It needs at least five bytes (the marker plus two 2-byte fields); otherwise it
-        // fails as ProtocolError, keeping the response's raw confirmation code.
+        // fails as ProtocolError with raw code 255, like the other local parse failures.
         if (parameters.Length < 5 || parameters[0] != 0x05)
         {
             return FingerprintResult<FingerprintIdentifyInfo>.Fail(
                 FingerprintError.ProtocolError,
                 "自动识别响应参数长度或标识无效。",
-                rawConfirmationCode: response.RawConfirmationCode);
+                rawConfirmationCode: 255);
         }
 
         // Bytes 1–2 hold the page number and bytes 3–4 hold the match score; each pair is copied

@@ -155,13 +155,15 @@ internal sealed class SerialFingerprintTransport : IFingerprintTransport
             // device callback that completes it.
             var completion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             openCompletion = completion;
+            // A Dispose that came before openCompletion was stored could not cancel it.
+            if (isDisposed) completion.TrySetCanceled();
 
-            // Opened is raised before OpenAsync returns. A connect that arrives after
-            // cancellation, Dispose or replacement is ignored, and the completion is left to those
-            // paths.
+            // Opened is raised before OpenAsync returns. A connect that arrives after a
+            // cancellation of the pending open, Dispose or replacement is ignored, and the
+            // completion is left to those paths; a reconnect after a finished open is not.
             serial.OnConnected.AddListener(_ =>
             {
-                if (isDisposed || cancellationToken.IsCancellationRequested ||
+                if (isDisposed || (cancellationToken.IsCancellationRequested && !completion.Task.IsCompletedSuccessfully) ||
                     !ReferenceEquals(currentSerial, serial)) return;
                 notifyClosedOnDisconnect = true;
                 eventSource.RaiseOpened();

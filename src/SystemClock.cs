@@ -70,7 +70,7 @@ internal sealed class SystemClock : IClock
         // At 3 MHz, one remaining unit is 10,000,000 / 3,000,000 ≈ 3.33 ticks, which rounds up to
         // 4.
         long remainingTimeTicks = checked((long)Math.Ceiling(
-            (remainingTicks * TimeSpan.TicksPerSecond) / (double)Stopwatch.Frequency));
+            (remainingTicks * (double)TimeSpan.TicksPerSecond) / Stopwatch.Frequency));
 
         return TimeSpan.FromTicks(remainingTimeTicks);
     }

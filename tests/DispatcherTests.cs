@@ -61,6 +61,29 @@ public class DispatcherTests
     }
 
     [Fact]
+    public void ACommandWithADeadlineFarAheadRuns()
+    {
+        var (_, dispatcher) = Open();
+
+        Assert.True(dispatcher.SendCommandAsync(0xFFFFFFFF, FingerprintCommand.Handshake, Array.Empty<byte>(), TimeSpan.FromHours(1), CancellationToken.None).Result.Success);
+    }
+
+    [Fact]
+    public void CancellingAllCancelsACommandStillWaitingForItsTurn()
+    {
+        var (transport, dispatcher) = Open();
+        transport.WritesWaitFor = new TaskCompletionSource().Task;
+        var first = dispatcher.SendCommandAsync(0xFFFFFFFF, FingerprintCommand.Handshake, Array.Empty<byte>(), TimeSpan.FromSeconds(5), CancellationToken.None);
+        var waiting = dispatcher.SendCommandAsync(0xFFFFFFFF, FingerprintCommand.Handshake, Array.Empty<byte>(), TimeSpan.FromSeconds(5), CancellationToken.None);
+
+        Assert.True(dispatcher.CancelAllCommandsAsync(0xFFFFFFFF, CancellationToken.None).Result.Success);
+        Assert.Equal(FingerprintError.Cancelled, first.Result.Error);
+        Assert.Equal(FingerprintError.Cancelled, waiting.Result.Error);
+        transport.WritesWaitFor = Task.CompletedTask;
+        Assert.True(Handshake(dispatcher).Success);
+    }
+
+    [Fact]
     public void CancellingBeforeTheWriteSendsNothing()
     {
         var (transport, dispatcher) = Open();

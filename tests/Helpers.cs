@@ -119,6 +119,8 @@ internal sealed class LoopbackTransport : IFingerprintTransport
 
     /// <summary>Bytes the far end sends back for each written frame; empty sends nothing.</summary>
     public Func<byte[], byte[]> Reply { get; set; }
+    /// <summary>Each write waits for this before it starts; a pending task holds commands unwritten.</summary>
+    public Task WritesWaitFor { get; set; } = Task.CompletedTask;
     public int Writes { get; private set; }
     public bool IsOpen { get; private set; }
     public event Action<byte[]> DataReceived;
@@ -142,13 +144,13 @@ internal sealed class LoopbackTransport : IFingerprintTransport
 
     public Task WriteAsync(byte[] data, CancellationToken cancellationToken) => WriteAsync(data, cancellationToken, null);
 
-    public Task WriteAsync(byte[] data, CancellationToken cancellationToken, Action onWriteStarted)
+    public async Task WriteAsync(byte[] data, CancellationToken cancellationToken, Action onWriteStarted)
     {
+        await WritesWaitFor.WaitAsync(cancellationToken);
         onWriteStarted?.Invoke();
         Writes++;
         byte[] reply = Reply(data);
-        if (reply.Length > 0) Task.Run(() => Send(reply));
-        return Task.CompletedTask;
+        if (reply.Length > 0) _ = Task.Run(() => Send(reply));
     }
 
     public void Send(byte[] data) => DataReceived?.Invoke(data);

@@ -1,6 +1,7 @@
 /*
  * The serial library: SerialDevice on a socat pty end to end, and on a fake adapter for the
- * write-started callback and reconnects; option validation; SerialDataConverter's hex rules.
+ * write-started callback and reconnects, also as SerialFingerprintTransport sees them; option
+ * validation; SerialDataConverter's hex rules.
  */
 using System;
 using System.Collections.Concurrent;
@@ -116,6 +117,54 @@ public class SerialTests
 
         Assert.Equal(new[] { SerialPortErrorCode.ReadFailed }, errors);
         Assert.Contains(SerialDeviceState.Reconnecting, states);
+    }
+
+    [Fact]
+    public void TheTransportReportsReconnectsAfterAnOpenWhoseTokenIsCancelledLater()
+    {
+        int disconnect = 0, opened = 0, closed = 0;
+        using var transport = new SerialFingerprintTransport(options => new SerialDevice(options, () => new FakeAdapter(() => Interlocked.Exchange(ref disconnect, 0) == 1 ? throw new IOException("断开") : Idle())));
+        transport.Opened += () => Interlocked.Increment(ref opened);
+        transport.Closed += () => Interlocked.Increment(ref closed);
+        using var open = new CancellationTokenSource();
+        transport.OpenAsync(new SerialDeviceOptions { PortName = "fake", ReconnectInterval = 100 }, open.Token).Wait();
+        open.Cancel();
+
+        disconnect = 1;
+        WaitFor(() => opened == 2 && closed == 1);
+        disconnect = 1;
+        WaitFor(() => opened == 3 && closed == 2);
+    }
+
+    [Fact]
+    public void DisposingTheTransportWhileItReplacesItsDeviceEndsTheOpen()
+    {
+        var options = new SerialDeviceOptions { PortName = "fake" };
+        var staleDisposing = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        int created = 0;
+        var transport = new SerialFingerprintTransport(deviceOptions =>
+        {
+            var device = new SerialDevice(deviceOptions, () => new FakeAdapter(Idle));
+            if (++created == 1) device.OnStateChanged.AddListener(args =>
+            {
+                if (args.CurrentState != SerialDeviceState.Disposed) return;
+                staleDisposing.Set();
+                release.Wait();
+            });
+            return device;
+        });
+        transport.OpenAsync(options, CancellationToken.None).Wait();
+        transport.CloseAsync(CancellationToken.None).Wait();
+
+        Task reopen = transport.OpenAsync(options, CancellationToken.None);
+        Assert.True(staleDisposing.Wait(5000));
+        Task disposing = Task.Run(transport.Dispose);
+        WaitFor(() => transport.WriteAsync(new byte[1], CancellationToken.None).Exception?.InnerException is ObjectDisposedException);
+        release.Set();
+
+        Assert.True(disposing.Wait(5000));
+        Assert.True(reopen.IsCanceled);
     }
 
     public static IEnumerable<object[]> InvalidOptions()

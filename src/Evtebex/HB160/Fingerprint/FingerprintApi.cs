@@ -59,7 +59,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Both the manager and its Device must exist; a manager that is attached but has no
             // device yet still counts as not initialized, which matches the check in GetDevice.
-            get { return moduleManager != null && moduleManager.Device != null; }
+            get { var manager = moduleManager; return manager != null && manager.Device != null; }
         }
 
         /// <summary>设备打开事件监听器。</summary>
@@ -80,12 +80,13 @@ namespace Evtebex.HB160.Fingerprint
         /// </summary>
         static FingerprintModuleManager RequireManager()
         {
-            if (!IsInitialized)
+            var manager = moduleManager;
+            if (manager == null || manager.Device == null)
             {
                 throw new InvalidOperationException("FingerprintModuleManager 尚未初始化。");
             }
 
-            return moduleManager;
+            return manager;
         }
 
         /// <summary>获取设备当前是否已打开。</summary>
@@ -93,7 +94,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Needs only a manager, not a device, and returns false instead of throwing when
             // nothing is attached.
-            get { return moduleManager != null && moduleManager.IsOpen; }
+            get { var manager = moduleManager; return manager != null && manager.IsOpen; }
         }
 
         /// <summary>
@@ -259,12 +260,16 @@ namespace Evtebex.HB160.Fingerprint
         /// </summary>
         internal static FingerprintDevice GetDevice()
         {
-            if (moduleManager == null || moduleManager.Device == null)
+            // Each field is read once, so a detach on another thread cannot null it between the
+            // check and the return.
+            var manager = moduleManager;
+            var device = manager != null ? manager.Device : null;
+            if (device == null)
             {
                 throw new InvalidOperationException("FingerprintModuleManager 尚未完成初始化，请先等待 WaitUntilInitializedAsync。");
             }
 
-            return moduleManager.Device;
+            return device;
         }
 
         /// <summary>
@@ -424,14 +429,15 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Checks only the manager, not the device, and reports a missing manager as a
             // TransportUnavailable failure instead of throwing the way GetDevice-based calls do.
-            if (moduleManager == null)
+            var manager = moduleManager;
+            if (manager == null)
             {
                 return FingerprintResult.Fail(FingerprintError.TransportUnavailable, "FingerprintModuleManager 尚未初始化。");
             }
 
             // ConfigureAwait(false) means the code after this await may run on a pool thread; the
             // Open callback variant moves the result back to the owner thread.
-            FingerprintResult result = await moduleManager.OpenAsync(cancellationToken).ConfigureAwait(false);
+            FingerprintResult result = await manager.OpenAsync(cancellationToken).ConfigureAwait(false);
             return result;
         }
 
@@ -442,12 +448,13 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Closing with no manager attached counts as success, so shutdown code can call Close
             // without checking IsInitialized first.
-            if (moduleManager == null)
+            var manager = moduleManager;
+            if (manager == null)
             {
                 return FingerprintResult.Ok("设备未初始化。");
             }
 
-            FingerprintResult result = await moduleManager.CloseAsync(cancellationToken).ConfigureAwait(false);
+            FingerprintResult result = await manager.CloseAsync(cancellationToken).ConfigureAwait(false);
             return result;
         }
 

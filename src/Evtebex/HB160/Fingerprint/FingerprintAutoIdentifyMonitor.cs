@@ -145,12 +145,16 @@ namespace Evtebex.HB160.Fingerprint
             finally
             {
                 // Runs even if the await fails, so a later Start is never blocked by a stale
-                // Stopping state.
+                // Stopping state. A source replaced by a Start since this stop began belongs to
+                // the new loop and is left to it.
                 lock (gate)
                 {
-                    state = FingerprintMonitorState.Stopped;
-                    cancellation?.Dispose();
-                    cancellation = null;
+                    if (ReferenceEquals(cancellation, currentCancellation))
+                    {
+                        state = FingerprintMonitorState.Stopped;
+                        cancellation?.Dispose();
+                        cancellation = null;
+                    }
                 }
             }
         }
@@ -168,6 +172,8 @@ namespace Evtebex.HB160.Fingerprint
                 if (disposed) return;
                 disposed = true;
                 currentCancellation = cancellation;
+                // Cleared so a later StopAsync does not cancel the source released below.
+                cancellation = null;
             }
 
             currentCancellation?.Cancel();

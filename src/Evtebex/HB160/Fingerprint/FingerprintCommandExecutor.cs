@@ -279,7 +279,7 @@ namespace Evtebex.HB160.Fingerprint
                         return await active.Completion.Task.ConfigureAwait(false);
                     if (active != null && active.WriteStarted)
                         return EnterDesynchronized(active);
-                    return ClassifyUnsentCancellation(callerCancellation, deadline);
+                    return ClassifyUnsentCancellation(callerCancellation, deadline, generation);
                 }
                 catch (Exception ex)
                 {
@@ -425,7 +425,7 @@ namespace Evtebex.HB160.Fingerprint
         }
 
         private FingerprintResult<FingerprintPacket> ClassifyUnsentCancellation(
-            CancellationToken callerCancellation, long deadline)
+            CancellationToken callerCancellation, long deadline, int generation)
         {
             if (callerCancellation.IsCancellationRequested)
                 return FingerprintResult<FingerprintPacket>.Cancelled("操作已取消。");
@@ -438,6 +438,9 @@ namespace Evtebex.HB160.Fingerprint
                 if (m_State == ExecutorState.Disposed)
                     return FingerprintResult<FingerprintPacket>.Cancelled(
                         "命令执行器已释放。");
+                // Still ready in the same session: the stop came from a cancel-all, not a close.
+                if (m_State == ExecutorState.Ready && generation == m_ConnectionGeneration)
+                    return FingerprintResult<FingerprintPacket>.Cancelled("命令在写入前取消。");
             }
             return CreatePortClosedResult();
         }
@@ -507,7 +510,7 @@ namespace Evtebex.HB160.Fingerprint
                 EnterDesynchronized(powerOnActive);
                 return;
             }
-            if (result != null)
+            if (completion != null)
             {
                 FingerprintApi.Logger.Command(
                     result.Success ? FingerprintLogLevel.Info :

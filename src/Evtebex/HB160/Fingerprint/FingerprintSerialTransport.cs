@@ -132,11 +132,16 @@ namespace Evtebex.HB160.Fingerprint
                 // inside the device's connected callback.
                 var completion = new TaskCompletionSource<bool>( TaskCreationOptions.RunContinuationsAsynchronously );
                 opening = completion;
+                // A Dispose that came before opening was stored could not cancel it.
+                if (disposed)
+                {
+                    completion.TrySetCanceled();
+                }
                 current.OnConnected.AddListener( _ =>
                 {
                     // A cancelled or superseded open, or a disposed transport, must not raise
-                    // Opened or mark the flag.
-                    if (disposed || cancellationToken.IsCancellationRequested || serial != current)
+                    // Opened or mark the flag; a reconnect after a finished open still does.
+                    if (disposed || (cancellationToken.IsCancellationRequested && !completion.Task.IsCompletedSuccessfully) || serial != current)
                     {
                         return;
                     }

@@ -51,7 +51,7 @@ namespace Evtebex.HB160.Fingerprint
             // Rounds up, so the result is never zero while time remains; at Frequency 1,000,000,
             // 15 units left gives 150 ticks.
             long remainingTicks = checked(
-                (long)Math.Ceiling( (double)(remaining * TimeSpan.TicksPerSecond) / Stopwatch.Frequency ) );
+                (long)Math.Ceiling( remaining * (double)TimeSpan.TicksPerSecond / Stopwatch.Frequency ) );
             return TimeSpan.FromTicks( remainingTicks );
         }
 
