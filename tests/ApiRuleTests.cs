@@ -27,7 +27,7 @@ public class ApiRuleTests
         FingerprintResult plain = null;
         FingerprintResult<ushort> typed = null;
 
-        FingerprintApi.RunAsync2(() => throw exception, result => plain = result);
+        FingerprintApi.RunAsync(() => throw exception, result => plain = result);
         FingerprintApi.RunAsync<ushort>(() => Task.FromException<FingerprintResult<ushort>>(exception), result => typed = result);
         FingerprintApi.DrainPendingActions();
 

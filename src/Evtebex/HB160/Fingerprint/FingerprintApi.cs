@@ -5,9 +5,9 @@
  * lock, set and clear the shared manager reference, the owner thread id and the initialization
  * task that WaitUntilInitializedAsync waits on. Every awaitable method needs an attached manager
  * with a device and otherwise throws InvalidOperationException at call time. Each callback variant
- * runs its awaitable twin through RunAsync or RunAsync2, which turn exceptions into failed results
- * and pass the callback to RunOnOwnerThread. Callbacks produced off the owner thread wait in a
- * queue until DrainPendingActions is called on that thread.
+ * runs its awaitable twin through one of the two RunAsync overloads, which turn exceptions into
+ * failed results and pass the callback to RunOnOwnerThread. Callbacks produced off the owner
+ * thread wait in a queue until DrainPendingActions is called on that thread.
  */
 using System;
 using System.Collections.Concurrent;
@@ -43,7 +43,7 @@ namespace Evtebex.HB160.Fingerprint
         /// </summary>
         static int mainThreadId;
         /// <summary>
-        /// Filled from thread-pool threads, where RunAsync and RunAsync2 resume after
+        /// Filled from thread-pool threads, where both RunAsync overloads resume after
         /// ConfigureAwait(false), and emptied on the owner thread, so it must be a concurrent
         /// queue.
         /// </summary>
@@ -116,7 +116,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // The callback form always passes the default token, so it cannot be cancelled from
             // outside; the same holds for every callback overload below.
-            RunAsync2(() => CancelAllAsync(), completed);
+            RunAsync(() => CancelAllAsync(), completed);
         }
 
         /// <summary>返回当前待处理的命令数量。</summary>
@@ -381,7 +381,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Calls GenerateTemplateAsync with the default token; the callback receives either the
             // device result or a mapped failure.
-            RunAsync2(() => GenerateTemplateAsync(), completed);
+            RunAsync(() => GenerateTemplateAsync(), completed);
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ namespace Evtebex.HB160.Fingerprint
         /// </summary>
         public static void StoreTemplate(byte bufferId, ushort pageId, Action<FingerprintResult> completed)
         {
-            RunAsync2(() => StoreTemplateAsync(bufferId, pageId), completed);
+            RunAsync(() => StoreTemplateAsync(bufferId, pageId), completed);
         }
 
         /// <summary>
@@ -399,7 +399,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Uses EnrollAsync's defaults, so this is the same as calling the longer overload with
             // enrollCount 4 and parameter 0x0013.
-            RunAsync2(() => EnrollAsync(pageId), completed);
+            RunAsync(() => EnrollAsync(pageId), completed);
         }
 
         /// <summary>
@@ -410,8 +410,8 @@ namespace Evtebex.HB160.Fingerprint
         public static void Enroll(ushort pageId, byte enrollCount, ushort parameter, Action<FingerprintResult> completed)
         {
             // Passes explicit count and parameter; these captured values are read only when
-            // RunAsync2 invokes the lambda.
-            RunAsync2(() => EnrollAsync(pageId, enrollCount, parameter), completed);
+            // RunAsync invokes the lambda.
+            RunAsync(() => EnrollAsync(pageId, enrollCount, parameter), completed);
         }
 
         /// <summary>
@@ -420,7 +420,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void Cancel(Action<FingerprintResult> completed)
         {
             // Callback form of the single-command cancel, not of CancelAll.
-            RunAsync2(() => CancelAsync(), completed);
+            RunAsync(() => CancelAsync(), completed);
         }
         /// <summary>
         /// 异步打开指纹设备。
@@ -465,7 +465,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // OpenAsync itself never throws for a missing manager, so the callback in that case
             // gets the TransportUnavailable failure rather than a mapped NotInitialized.
-            RunAsync2(() => OpenAsync(), completed);
+            RunAsync(() => OpenAsync(), completed);
         }
 
         /// <summary>
@@ -474,7 +474,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void Close(Action<FingerprintResult> completed)
         {
             // Returns the Ok result from CloseAsync when no manager is attached.
-            RunAsync2(() => CloseAsync(), completed);
+            RunAsync(() => CloseAsync(), completed);
         }
 
         // ---- 寄存器、记事本与录入图像 ----
@@ -536,9 +536,9 @@ namespace Evtebex.HB160.Fingerprint
         /// </summary>
         public static void CaptureImage(Action<FingerprintResult> completed)
         {
-            // Callback form of CaptureImageAsync, routed through RunAsync2 like the other
+            // Callback form of CaptureImageAsync, routed through the non-generic RunAsync like the other
             // non-generic results.
-            RunAsync2(() => CaptureImageAsync(), completed);
+            RunAsync(() => CaptureImageAsync(), completed);
         }
 
         /// <summary>
@@ -595,7 +595,7 @@ namespace Evtebex.HB160.Fingerprint
         /// <summary>
         /// 回调式生成特征。
         /// </summary>
-        public static void GenerateFeature(byte bufferId, Action<FingerprintResult> completed) { RunAsync2(() => GenerateFeatureAsync(bufferId), completed); }
+        public static void GenerateFeature(byte bufferId, Action<FingerprintResult> completed) { RunAsync(() => GenerateFeatureAsync(bufferId), completed); }
 
         /// <summary>
         /// 回调式精确对比两个特征缓冲区。
@@ -648,7 +648,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Pairs with StartAutoIdentify, which has no callback form because it returns its
             // result directly.
-            RunAsync2(() => StopAutoIdentifyAsync(), completed);
+            RunAsync(() => StopAutoIdentifyAsync(), completed);
         }
 
         /// <summary>
@@ -714,7 +714,7 @@ namespace Evtebex.HB160.Fingerprint
         /// <summary>
         /// 回调式锁定密钥对。
         /// </summary>
-        public static void LockKeyPair(Action<FingerprintResult> completed) => RunAsync2(() => LockKeyPairAsync(), completed);
+        public static void LockKeyPair(Action<FingerprintResult> completed) => RunAsync(() => LockKeyPairAsync(), completed);
 
         /// <summary>
         /// 回调式获取密文数据。
@@ -766,7 +766,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void Handshake(Action<FingerprintResult> completed)
         {
             // Callback form of HandshakeAsync with the default token.
-            RunAsync2(() => HandshakeAsync(), completed);
+            RunAsync(() => HandshakeAsync(), completed);
         }
 
         /// <summary>
@@ -830,7 +830,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Unlike VerifyPasswordAsync, the callback form has no default and always needs an
             // explicit password.
-            RunAsync2(() => VerifyPasswordAsync(password), completed);
+            RunAsync(() => VerifyPasswordAsync(password), completed);
         }
 
         /// <summary>
@@ -839,7 +839,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void CheckSensor(Action<FingerprintResult> completed)
         {
             // Callback form of CheckSensorAsync.
-            RunAsync2(() => CheckSensorAsync(), completed);
+            RunAsync(() => CheckSensorAsync(), completed);
         }
 
         /// <summary>
@@ -859,7 +859,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // The four LED bytes are passed through unchanged; their meaning is defined by the
             // system service.
-            RunAsync2(() => ControlLedAsync(mode, startColor, endColor, cycles), completed);
+            RunAsync(() => ControlLedAsync(mode, startColor, endColor, cycles), completed);
         }
 
         /// <summary>
@@ -868,7 +868,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void SetPassword(uint password, Action<FingerprintResult> completed)
         {
             // Callback form of SetPasswordAsync.
-            RunAsync2(() => SetPasswordAsync(password), completed);
+            RunAsync(() => SetPasswordAsync(password), completed);
         }
 
         /// <summary>
@@ -877,7 +877,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void SetDeviceAddress(uint address, Action<FingerprintResult> completed)
         {
             // Callback form of SetDeviceAddressAsync.
-            RunAsync2(() => SetDeviceAddressAsync(address), completed);
+            RunAsync(() => SetDeviceAddressAsync(address), completed);
         }
 
         /// <summary>
@@ -895,7 +895,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void Sleep(Action<FingerprintResult> completed)
         {
             // Callback form of SleepAsync.
-            RunAsync2(() => SleepAsync(), completed);
+            RunAsync(() => SleepAsync(), completed);
         }
 
         /// <summary>
@@ -913,7 +913,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void ResetSettings(Action<FingerprintResult> completed)
         {
             // Callback form of ResetSettingsAsync.
-            RunAsync2(() => ResetSettingsAsync(), completed);
+            RunAsync(() => ResetSettingsAsync(), completed);
         }
         // ---- 数据传输 ----
 
@@ -997,7 +997,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void DeleteTemplate(ushort pageId, Action<FingerprintResult> completed)
         {
             // Relies on DeleteTemplateAsync's default count of 1.
-            RunAsync2(() => DeleteTemplateAsync(pageId), completed);
+            RunAsync(() => DeleteTemplateAsync(pageId), completed);
         }
 
         /// <summary>
@@ -1007,7 +1007,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             // Explicit count; for example pageId 10 with count 3 asks for pages 10, 11 and 12 to
             // be removed.
-            RunAsync2(() => DeleteTemplateAsync(pageId, count), completed);
+            RunAsync(() => DeleteTemplateAsync(pageId, count), completed);
         }
 
         /// <summary>
@@ -1016,7 +1016,7 @@ namespace Evtebex.HB160.Fingerprint
         public static void ClearDatabase(Action<FingerprintResult> completed)
         {
             // Callback form of ClearDatabaseAsync.
-            RunAsync2(() => ClearDatabaseAsync(), completed);
+            RunAsync(() => ClearDatabaseAsync(), completed);
         }
 
         /// <summary>
@@ -1066,10 +1066,10 @@ namespace Evtebex.HB160.Fingerprint
         }
 
         /// <summary>
-        /// Non-generic twin of RunAsync for operations that return a plain FingerprintResult, with
+        /// Non-generic overload of RunAsync for operations that return a plain FingerprintResult, with
         /// the same null-callback, exception-mapping and owner-thread routing.
         /// </summary>
-        internal static async void RunAsync2(Func<Task<FingerprintResult>> operation, Action<FingerprintResult> completed)
+        internal static async void RunAsync(Func<Task<FingerprintResult>> operation, Action<FingerprintResult> completed)
         {
             if (completed == null)
             {
@@ -1079,7 +1079,7 @@ namespace Evtebex.HB160.Fingerprint
             FingerprintResult result;
             try
             {
-                // Same as RunAsync: calling operation() inside the try turns a missing device into
+                // Same as the generic overload: calling operation() inside the try turns a missing device into
                 // a NotInitialized failure instead of an escaping exception.
                 result = await operation().ConfigureAwait(false);
             }
