@@ -101,8 +101,8 @@ namespace Evtebex.HB160.Serial
                 return false;
             }
 
-            // result holds single nibbles, not bytes; they are paired into bytes after the loop.
-            var result = new List<byte>();
+            // Holds single nibbles, not bytes; they are paired into bytes after the loop.
+            var nibbles = new List<byte>();
             var hasByteSeparator = false;
             var nibbleCount = 0;
             for (var index = 0; index < hex.Length; index++)
@@ -117,7 +117,7 @@ namespace Evtebex.HB160.Serial
                         nibbleCount = 0;
                     }
 
-                    result.Add((byte)HexToNibble(character));
+                    nibbles.Add((byte)HexToNibble(character));
                     nibbleCount++;
                     if (nibbleCount > 2)
                     {
@@ -146,17 +146,17 @@ namespace Evtebex.HB160.Serial
             }
 
             // 至少需要一个完整字节，且 unpaired 的悬空高位 nibble 也视为无效。
-            if (result.Count == 0 || hasByteSeparator || nibbleCount != 2)
+            if (nibbles.Count == 0 || hasByteSeparator || nibbleCount != 2)
             {
                 return false;
             }
 
-            // result.Count is always even here because every byte closed with two nibbles; "0a ff"
+            // nibbles.Count is always even here because every byte closed with two nibbles; "0a ff"
             // gives nibbles 0, A, F, F and the bytes 0x0A, 0xFF.
-            bytes = new byte[result.Count / 2];
+            bytes = new byte[nibbles.Count / 2];
             for (var index = 0; index < bytes.Length; index++)
             {
-                bytes[index] = (byte)((result[index * 2] << 4) | result[index * 2 + 1]);
+                bytes[index] = (byte)((nibbles[index * 2] << 4) | nibbles[index * 2 + 1]);
             }
 
             return true;

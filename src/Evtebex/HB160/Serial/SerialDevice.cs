@@ -280,10 +280,10 @@ namespace Evtebex.HB160.Serial
             EnqueueSend(data, cancellationToken, null);
 
         /// <summary>
-        /// Shared by SendAsync and internal callers; afterQueued is only stored on the request
+        /// Shared by SendAsync and internal callers; onWriteStarted is only stored on the request
         /// here.
         /// </summary>
-        internal Task EnqueueSend(byte[] data, CancellationToken cancellationToken, Action afterQueued)
+        internal Task EnqueueSend(byte[] data, CancellationToken cancellationToken, Action onWriteStarted)
         {
             if (data == null)
                 throw new ArgumentNullException(nameof(data));
@@ -304,7 +304,7 @@ namespace Evtebex.HB160.Serial
                 if (pendingSendCount >= options.MaxPendingSendCount)
                     throw new InvalidOperationException("Serial 发送队列已满。");
 
-                var operation = new SendRequest((byte[])data.Clone(), cancellationToken, afterQueued);
+                var operation = new SendRequest((byte[])data.Clone(), cancellationToken, onWriteStarted);
                 pendingSends.Enqueue(operation);
                 Interlocked.Increment(ref pendingSendCount);
                 wakeSignal.Set();
@@ -385,15 +385,15 @@ namespace Evtebex.HB160.Serial
         /// </summary>
         private void ConfigureListenerErrorHandlers()
         {
-            listenerConnected.OnErrorHandlerException = exception =>
+            listenerConnected.ListenerException = exception =>
                 ReportError(SerialPortErrorCode.ReceiveLoopFailed, exception, recoverable: true);
-            listenerDisconnected.OnErrorHandlerException = exception =>
+            listenerDisconnected.ListenerException = exception =>
                 ReportError(SerialPortErrorCode.ReceiveLoopFailed, exception, recoverable: true);
-            listenerStateChanged.OnErrorHandlerException = exception =>
+            listenerStateChanged.ListenerException = exception =>
                 ReportError(SerialPortErrorCode.ReceiveLoopFailed, exception, recoverable: true);
-            listenerDataReceived.OnErrorHandlerException = exception =>
+            listenerDataReceived.ListenerException = exception =>
                 ReportError(SerialPortErrorCode.ReceiveLoopFailed, exception, recoverable: true);
-            listenerDataSent.OnErrorHandlerException = exception =>
+            listenerDataSent.ListenerException = exception =>
                 ReportError(SerialPortErrorCode.ReceiveLoopFailed, exception, recoverable: true);
         }
 
@@ -834,7 +834,7 @@ namespace Evtebex.HB160.Serial
             internal readonly byte[] Payload;
             private readonly object attemptGate = new object();
             private readonly System.Threading.CancellationToken cancellationToken;
-            private readonly Action completedCallback;
+            private readonly Action onWriteStarted;
             private readonly System.Threading.CancellationTokenRegistration registration;
             private bool started;
             /// <summary>
@@ -844,11 +844,11 @@ namespace Evtebex.HB160.Serial
             internal readonly TaskCompletionSource<bool> completion =
                 new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            internal SendRequest(byte[] data, System.Threading.CancellationToken cancellationToken, Action completedCallback)
+            internal SendRequest(byte[] data, System.Threading.CancellationToken cancellationToken, Action onWriteStarted)
             {
                 Payload = data;
                 this.cancellationToken = cancellationToken;
-                this.completedCallback = completedCallback;
+                this.onWriteStarted = onWriteStarted;
                 // The registration lets a caller's token cancel a request still in the queue
                 // without waiting for the worker to reach it; CancellationToken.None registers
                 // nothing.
@@ -879,7 +879,7 @@ namespace Evtebex.HB160.Serial
                         return false;
                     try
                     {
-                        completedCallback?.Invoke();
+                        onWriteStarted?.Invoke();
                     }
                     catch (OperationCanceledException)
                     {

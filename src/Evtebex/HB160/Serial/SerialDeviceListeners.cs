@@ -3,7 +3,7 @@
  * snapshot. Add and remove rebuild the snapshot under a lock and publish it with Volatile.Write,
  * while Invoke reads it with Volatile.Read and takes no lock, so a callback may add or remove
  * listeners mid-invoke without affecting that pass. Null and duplicate listeners are ignored, and
- * an exception from one callback goes to OnErrorHandlerException while the loop continues.
+ * an exception from one callback goes to ListenerException while the loop continues.
  * Listener is the parameterless form; ListenerEvent<T> is the typed form SerialDevice exposes.
  */
 using System;
@@ -17,7 +17,7 @@ internal sealed class Listener
     private readonly List<Action> listeners = new List<Action>();
     private Action[] snapshot = Array.Empty<Action>();
 
-    internal Action<Exception> OnErrorHandlerException { get; set; }
+    internal Action<Exception> ListenerException { get; set; }
 
     internal void AddListener(Action listener)
     {
@@ -50,7 +50,7 @@ internal sealed class Listener
         for (var index = 0; index < current.Length; index++)
         {
             try { current[index](); }
-            catch (Exception exception) { OnErrorHandlerException?.Invoke(exception); }
+            catch (Exception exception) { ListenerException?.Invoke(exception); }
         }
     }
 
@@ -73,7 +73,7 @@ namespace Evtebex.HB160.Serial
         private readonly List<Action<T>> listeners = new List<Action<T>>();
         private Action<T>[] snapshot = Array.Empty<Action<T>>();
 
-        internal Action<Exception> OnErrorHandlerException { get; set; }
+        internal Action<Exception> ListenerException { get; set; }
 
         public void AddListener(Action<T> listener)
         {
@@ -110,10 +110,10 @@ namespace Evtebex.HB160.Serial
             var current = Volatile.Read(ref snapshot);
             for (var index = 0; index < current.Length; index++)
             {
-                // With OnErrorHandlerException null, a throwing listener's exception is dropped;
+                // With ListenerException null, a throwing listener's exception is dropped;
                 // SerialDevice leaves it null only for its error event.
                 try { current[index](value); }
-                catch (Exception exception) { OnErrorHandlerException?.Invoke(exception); }
+                catch (Exception exception) { ListenerException?.Invoke(exception); }
             }
         }
 
