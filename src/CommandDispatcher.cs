@@ -207,7 +207,7 @@ internal sealed class CommandDispatcher : IDisposable
         CancellationToken stopToken;
         lock (stateSync)
         {
-            if (state == ExecutorState.Disposed) throw new ObjectDisposedException("FingerprintCommandExecutor");
+            if (state == ExecutorState.Disposed) throw new ObjectDisposedException(nameof(CommandDispatcher));
             if (state == ExecutorState.Desynchronized)
                 return Task.FromResult(DesynchronizedResult());
             if (state != ExecutorState.Ready || !transport.IsOpen)
@@ -522,7 +522,7 @@ internal sealed class CommandDispatcher : IDisposable
 
                 if (gateAcquired) commandGate.Release();
                 deadlineCts.Cancel();
-                await SafeDelayAsync(deadlineTask).ConfigureAwait(false);
+                await ObserveTimerAsync(deadlineTask).ConfigureAwait(false);
                 deadlineCts.Dispose();
                 operationCts.Dispose();
             }
@@ -790,7 +790,7 @@ internal sealed class CommandDispatcher : IDisposable
     }
 
     [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Design", "CA1031", Justification = "Best-effort timer teardown.")]
-    private static async Task SafeDelayAsync(Task timerTask)
+    private static async Task ObserveTimerAsync(Task timerTask)
     {
         try
         {

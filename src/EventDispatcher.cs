@@ -121,12 +121,12 @@ internal sealed class EventDispatcher
 
     internal void RaiseOpened()
     {
-        RaiseMethod(GetInvocationList(opened));
+        InvokeListeners(GetInvocationList(opened));
     }
 
     internal void RaiseClosed()
     {
-        RaiseMethod(GetInvocationList(closed));
+        InvokeListeners(GetInvocationList(closed));
     }
 
     internal void ClearLastError()
@@ -148,7 +148,7 @@ internal sealed class EventDispatcher
         }
     }
 
-    private void RaiseMethod(Delegate[] listeners)
+    private void InvokeListeners(Delegate[] listeners)
     {
         foreach (Action listener in listeners)
         {

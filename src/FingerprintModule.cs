@@ -25,7 +25,7 @@ internal sealed class FingerprintModule : IDisposable
     /// <summary>
     /// 自动注册、自动识别等需要等待手指操作的命令超时。
     /// </summary>
-    private static readonly TimeSpan _lifecycleCommandTimeout = TimeSpan.FromSeconds(60);
+    private static readonly TimeSpan _fingerCommandTimeout = TimeSpan.FromSeconds(60);
 
     /// <summary>
     /// 本类创建的命令分发器；<see cref="Dispose"/> 时一并释放。
@@ -314,7 +314,7 @@ internal sealed class FingerprintModule : IDisposable
                 enrollCount,
                 (byte)(parameter >> 8), unchecked((byte)parameter),
             },
-            _lifecycleCommandTimeout,
+            _fingerCommandTimeout,
             completionPredicate: static packet =>
             {
                 // 仅参数以 0x06、0xF2 开头的包视为注册完成。
@@ -347,7 +347,7 @@ internal sealed class FingerprintModule : IDisposable
                 (byte)(startPage >> 8), unchecked((byte)startPage),
                 (byte)(pageCount >> 8), unchecked((byte)pageCount),
             },
-            _lifecycleCommandTimeout,
+            _fingerCommandTimeout,
             static packet =>
             {
                 var parameters = packet.Parameters;

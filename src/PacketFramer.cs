@@ -128,7 +128,7 @@ internal sealed class PacketFramer
             byte typeValue = rawPacket[6];
             // Accepts type bytes 0x01, 0x02, 0x07 and 0x08 only. Any other value is treated as a
             // false header and skipped one byte at a time.
-            if (!DefineTypeFilter(typeValue))
+            if (!IsKnownPacketType(typeValue))
             {
                 RaiseError(new ProtocolErrorInfo(
                     FingerprintError.InvalidPacketType,
@@ -221,7 +221,7 @@ internal sealed class PacketFramer
         return snapshot;
     }
 
-    private static bool DefineTypeFilter(byte typeValue)
+    private static bool IsKnownPacketType(byte typeValue)
     {
         switch (typeValue)
         {

@@ -120,7 +120,7 @@ internal sealed class SerialFingerprintTransport : IFingerprintTransport
             if (isDisposed)
             {
                 throw new ObjectDisposedException(
-                    "FingerprintSerialTransport");
+                    nameof(SerialFingerprintTransport));
             }
 
             // An open transport with equal options makes this call a no-op; different options
@@ -281,7 +281,7 @@ internal sealed class SerialFingerprintTransport : IFingerprintTransport
         if (isDisposed)
         {
             throw new ObjectDisposedException(
-                "FingerprintSerialTransport");
+                nameof(SerialFingerprintTransport));
         }
 
         var serial = currentSerial;

@@ -370,8 +370,8 @@ namespace Evtebex.HB160.Fingerprint
         public static Task<FingerprintResult> CancelAsync(CancellationToken cancellationToken = default)
         {
             // Unlike CancelAllAsync, which goes through the device itself, this sends the cancel
-            // through RawService.
-            return GetDevice().RawService.CancelAsync(cancellationToken);
+            // through SessionService.
+            return GetDevice().SessionService.CancelAsync(cancellationToken);
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace Evtebex.HB160.Fingerprint
     {
         private readonly FingerprintRecognitionService recognition;
         private readonly object gate = new object();
-        private readonly ValueListenerList<FingerprintResult<FingerprintIdentifyInfo>> result = new ValueListenerList<FingerprintResult<FingerprintIdentifyInfo>>();
+        private readonly ValueListenerList<FingerprintResult<FingerprintIdentifyInfo>> resultListeners = new ValueListenerList<FingerprintResult<FingerprintIdentifyInfo>>();
         private Task loopTask = Task.CompletedTask;
         private CancellationTokenSource cancellation;
         private FingerprintMonitorState state = FingerprintMonitorState.Stopped;
@@ -63,7 +63,7 @@ namespace Evtebex.HB160.Fingerprint
             this.recognition = recognition ?? throw new ArgumentNullException(nameof(recognition));
         }
 
-        public IFingerprintListener<FingerprintResult<FingerprintIdentifyInfo>> OnAutoIdentifyResult => result;
+        public IFingerprintListener<FingerprintResult<FingerprintIdentifyInfo>> OnAutoIdentifyResult => resultListeners;
         public FingerprintMonitorState State
         {
             get
@@ -198,7 +198,7 @@ namespace Evtebex.HB160.Fingerprint
                         // because a dispatched call may execute after Stop or Dispose.
                         Dispatcher(() =>
                         {
-                            if (!disposed && !cancellationToken.IsCancellationRequested) result.RaiseAll(identifyResult);
+                            if (!disposed && !cancellationToken.IsCancellationRequested) resultListeners.RaiseAll(identifyResult);
                         });
                     }
 

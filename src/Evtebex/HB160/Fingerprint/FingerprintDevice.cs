@@ -31,7 +31,7 @@ namespace Evtebex.HB160.Fingerprint
         private readonly FingerprintTransferService transfer;
         private readonly FingerprintMemoryService memory;
         private readonly FingerprintSecurityService security;
-        private readonly FingerprintSessionService rawService;
+        private readonly FingerprintSessionService sessionService;
         private readonly FingerprintAutoIdentifyMonitor autoIdentifyMonitor;
         private bool disposed;
 
@@ -60,7 +60,7 @@ namespace Evtebex.HB160.Fingerprint
             transfer = new FingerprintTransferService(commandChannel);
             memory = new FingerprintMemoryService(commandChannel);
             security = new FingerprintSecurityService(commandChannel);
-            rawService = new FingerprintSessionService(commandChannel);
+            sessionService = new FingerprintSessionService(commandChannel);
             autoIdentifyMonitor = new FingerprintAutoIdentifyMonitor(recognition);
         }
 
@@ -74,7 +74,7 @@ namespace Evtebex.HB160.Fingerprint
         public FingerprintTransferService Transfer => transfer;
         public FingerprintMemoryService Memory => memory;
         public FingerprintSecurityService Security => security;
-        internal FingerprintSessionService RawService => rawService;
+        internal FingerprintSessionService SessionService => sessionService;
         public FingerprintAutoIdentifyMonitor AutoIdentifyMonitor => autoIdentifyMonitor;
         public bool IsOpen => transport.IsOpen;
         public int PendingCommandCount => commandChannel.PendingCommandCount;

@@ -63,7 +63,7 @@ namespace Evtebex.HB160.Fingerprint
         /// Incremented on every lifecycle change; PostToUnityMainThread captures it and skips the
         /// callback if it changed before the callback runs.
         /// </summary>
-        private int m_monitorGeneration;
+        private int m_eventGeneration;
         private volatile bool m_closeRequested;
         private volatile bool m_closeEventPending;
 
@@ -108,7 +108,7 @@ namespace Evtebex.HB160.Fingerprint
                 m_device = null;
             }
 
-            System.Threading.Interlocked.Increment(ref m_monitorGeneration);
+            System.Threading.Interlocked.Increment(ref m_eventGeneration);
             m_transport = transport;
             if (m_transport != null)
             {
@@ -133,7 +133,7 @@ namespace Evtebex.HB160.Fingerprint
                 if (m_device == null || m_transport == null) return FingerprintResult.Fail(FingerprintError.NotInitialized, "FingerprintDevice 尚未初始化。");
                 // When the device is not already open, bumping the generation drops any events
                 // still queued from an earlier session.
-                if (!IsOpen) System.Threading.Interlocked.Increment(ref m_monitorGeneration);
+                if (!IsOpen) System.Threading.Interlocked.Increment(ref m_eventGeneration);
 
                 var result = await m_device.OpenAsync(m_serialOptions, cancellationToken).ConfigureAwait(false);
                 if (!result.Success) LastError = result.Message;
@@ -235,7 +235,7 @@ namespace Evtebex.HB160.Fingerprint
             // and disposes the device directly without closing it first.
             if (m_shutdown) return;
             m_shutdown = true;
-            System.Threading.Interlocked.Increment(ref m_monitorGeneration);
+            System.Threading.Interlocked.Increment(ref m_eventGeneration);
             if (m_device != null)
             {
                 if (m_transport != null) DetachTransport(m_transport);
@@ -304,7 +304,7 @@ namespace Evtebex.HB160.Fingerprint
 
             // Bumping the generation first means this closed event is posted with the new value
             // and still runs, while older queued events are dropped.
-            System.Threading.Interlocked.Increment(ref m_monitorGeneration);
+            System.Threading.Interlocked.Increment(ref m_eventGeneration);
             FingerprintApi.Logger.Write(FingerprintLogLevel.Info, "Transport", "Transport 已关闭。");
             PostToUnityMainThread(m_closedListeners.RaiseAll);
         }
@@ -329,10 +329,10 @@ namespace Evtebex.HB160.Fingerprint
             var invokingCallback = callback;
             // The generation is captured at posting time; for example, an event posted at 4 is
             // skipped if a close has since moved the counter to 5.
-            var generation = System.Threading.Volatile.Read(ref m_monitorGeneration);
+            var generation = System.Threading.Volatile.Read(ref m_eventGeneration);
             FingerprintApi.RunOnOwnerThread(() =>
             {
-                if (!m_shutdown && generation == System.Threading.Volatile.Read(ref m_monitorGeneration)) invokingCallback();
+                if (!m_shutdown && generation == System.Threading.Volatile.Read(ref m_eventGeneration)) invokingCallback();
             });
         }
 
@@ -342,7 +342,7 @@ namespace Evtebex.HB160.Fingerprint
 
             // Bumped before closing to drop queued events from the open session, and bumped again
             // in finally so events raised during the close are dropped too.
-            System.Threading.Interlocked.Increment(ref m_monitorGeneration);
+            System.Threading.Interlocked.Increment(ref m_eventGeneration);
             // The pending flag is reset before the request flag is raised, so a stale pending
             // close cannot cause a second closed event.
             m_closeEventPending = false;
@@ -355,7 +355,7 @@ namespace Evtebex.HB160.Fingerprint
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref m_monitorGeneration);
+                System.Threading.Interlocked.Increment(ref m_eventGeneration);
                 m_closeRequested = false;
                 // Posted after the final bump, so it passes the generation check and is posted
                 // once for this close if the transport reported one.

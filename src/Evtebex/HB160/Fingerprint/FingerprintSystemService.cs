@@ -12,7 +12,7 @@ namespace Evtebex.HB160.Fingerprint
 {
     public sealed class FingerprintSystemService : FingerprintDeviceServiceBase
     {
-        internal FingerprintSystemService(FingerprintModule device) : base(device) { }
+        internal FingerprintSystemService(FingerprintModule commands) : base(commands) { }
 
         public Task<FingerprintResult> HandshakeAsync(CancellationToken cancellationToken = default) => Commands.HandshakeAsync(cancellationToken);
         public Task<FingerprintResult> VerifyPasswordAsync(uint password = 0, CancellationToken cancellationToken = default) => Commands.VerifyPasswordAsync(password, cancellationToken);

@@ -11,7 +11,7 @@ namespace Evtebex.HB160.Fingerprint
 {
     public sealed class FingerprintTransferService : FingerprintDeviceServiceBase
     {
-        internal FingerprintTransferService(FingerprintModule device) : base(device) { }
+        internal FingerprintTransferService(FingerprintModule commands) : base(commands) { }
 
         public Task<FingerprintResult<FingerprintPacket>> UploadTemplateAsync(byte bufferId, CancellationToken cancellationToken = default)
         {

@@ -9,7 +9,7 @@ namespace Evtebex.HB160.Fingerprint
 {
     public sealed class FingerprintUserManagementService : FingerprintDeviceServiceBase
     {
-        internal FingerprintUserManagementService(FingerprintModule device) : base(device) { }
+        internal FingerprintUserManagementService(FingerprintModule commands) : base(commands) { }
 
         /// <summary>
         /// Deletes count templates starting at pageId, and by default only the one at pageId.
