@@ -14,7 +14,7 @@ internal sealed class CommandDispatcher : IDisposable
     private readonly PacketFramer parser;
     private readonly CancellationTokenSource disposeCts = new CancellationTokenSource();
     private CancellationTokenSource stopCts = new CancellationTokenSource();
-    private System.Action<byte[]> dataReceivedHandler;
+    private Action<byte[]> dataReceivedHandler;
     private enum ExecutorState
     {
         Closed,

@@ -29,10 +29,9 @@ internal sealed class FingerprintSessionService : FingerprintDeviceServiceBase
         TimeSpan? timeout = null,
         CancellationToken cancellationToken = default)
     {
-        var payload = parameters ?? Array.Empty<byte>();
         // The base qualifier is required: this method's parameters accept the same arguments, so
         // an unqualified call would resolve back to this method and recurse.
-        return base.ExecuteAsync(command, payload, timeout ?? TimeSpan.FromSeconds(3), cancellationToken);
+        return base.ExecuteAsync(command, parameters ?? Array.Empty<byte>(), timeout ?? TimeSpan.FromSeconds(3), cancellationToken);
     }
 
     /// <summary>

@@ -141,7 +141,7 @@ namespace Evtebex.HB160.Fingerprint
             {
                 // The property is read only for its side effect and its value is discarded;
                 // whether a manager gets attached during this read depends on the manager class.
-                var _ = FingerprintModuleManager.Instance;
+                _ = FingerprintModuleManager.Instance;
                 // Rechecked after the read because the accessor may return without having attached
                 // a device; that case is reported as NotInitialized instead of success.
                 return IsInitialized
@@ -437,8 +437,7 @@ namespace Evtebex.HB160.Fingerprint
 
             // ConfigureAwait(false) means the code after this await may run on a pool thread; the
             // Open callback variant moves the result back to the owner thread.
-            FingerprintResult result = await manager.OpenAsync(cancellationToken).ConfigureAwait(false);
-            return result;
+            return await manager.OpenAsync(cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -454,8 +453,7 @@ namespace Evtebex.HB160.Fingerprint
                 return FingerprintResult.Ok("设备未初始化。");
             }
 
-            FingerprintResult result = await manager.CloseAsync(cancellationToken).ConfigureAwait(false);
-            return result;
+            return await manager.CloseAsync(cancellationToken).ConfigureAwait(false);
         }
 
         /// <summary>

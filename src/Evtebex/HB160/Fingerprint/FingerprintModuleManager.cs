@@ -108,7 +108,7 @@ namespace Evtebex.HB160.Fingerprint
                 m_device = null;
             }
 
-            System.Threading.Interlocked.Increment(ref m_eventGeneration);
+            Interlocked.Increment(ref m_eventGeneration);
             m_transport = transport;
             if (m_transport != null)
             {
@@ -133,7 +133,7 @@ namespace Evtebex.HB160.Fingerprint
                 if (m_device == null || m_transport == null) return FingerprintResult.Fail(FingerprintError.NotInitialized, "FingerprintDevice 尚未初始化。");
                 // When the device is not already open, bumping the generation drops any events
                 // still queued from an earlier session.
-                if (!IsOpen) System.Threading.Interlocked.Increment(ref m_eventGeneration);
+                if (!IsOpen) Interlocked.Increment(ref m_eventGeneration);
 
                 var result = await m_device.OpenAsync(m_serialOptions, cancellationToken).ConfigureAwait(false);
                 if (!result.Success) LastError = result.Message;
@@ -235,7 +235,7 @@ namespace Evtebex.HB160.Fingerprint
             // and disposes the device directly without closing it first.
             if (m_shutdown) return;
             m_shutdown = true;
-            System.Threading.Interlocked.Increment(ref m_eventGeneration);
+            Interlocked.Increment(ref m_eventGeneration);
             if (m_device != null)
             {
                 if (m_transport != null) DetachTransport(m_transport);
@@ -304,7 +304,7 @@ namespace Evtebex.HB160.Fingerprint
 
             // Bumping the generation first means this closed event is posted with the new value
             // and still runs, while older queued events are dropped.
-            System.Threading.Interlocked.Increment(ref m_eventGeneration);
+            Interlocked.Increment(ref m_eventGeneration);
             FingerprintApi.Logger.Write(FingerprintLogLevel.Info, "Transport", "Transport 已关闭。");
             PostToUnityMainThread(m_closedListeners.RaiseAll);
         }
@@ -326,13 +326,12 @@ namespace Evtebex.HB160.Fingerprint
 
         private void PostToUnityMainThread(Action callback)
         {
-            var invokingCallback = callback;
             // The generation is captured at posting time; for example, an event posted at 4 is
             // skipped if a close has since moved the counter to 5.
-            var generation = System.Threading.Volatile.Read(ref m_eventGeneration);
+            var generation = Volatile.Read(ref m_eventGeneration);
             FingerprintApi.RunOnOwnerThread(() =>
             {
-                if (!m_shutdown && generation == System.Threading.Volatile.Read(ref m_eventGeneration)) invokingCallback();
+                if (!m_shutdown && generation == Volatile.Read(ref m_eventGeneration)) callback();
             });
         }
 
@@ -342,7 +341,7 @@ namespace Evtebex.HB160.Fingerprint
 
             // Bumped before closing to drop queued events from the open session, and bumped again
             // in finally so events raised during the close are dropped too.
-            System.Threading.Interlocked.Increment(ref m_eventGeneration);
+            Interlocked.Increment(ref m_eventGeneration);
             // The pending flag is reset before the request flag is raised, so a stale pending
             // close cannot cause a second closed event.
             m_closeEventPending = false;
@@ -355,7 +354,7 @@ namespace Evtebex.HB160.Fingerprint
             }
             finally
             {
-                System.Threading.Interlocked.Increment(ref m_eventGeneration);
+                Interlocked.Increment(ref m_eventGeneration);
                 m_closeRequested = false;
                 // Posted after the final bump, so it passes the generation check and is posted
                 // once for this close if the transport reported one.

@@ -21,7 +21,7 @@ namespace Evtebex.HB160.Serial
     /// 封装单个串口的打开、读取、写入、断开识别和受控关闭。
     /// 全部真实串口 IO 都由唯一的后台 Worker 执行，Unity UI 线程不访问 SerialPort。
     /// </summary>
-    public sealed partial class SerialDevice : IDisposable
+    public sealed class SerialDevice : IDisposable
     {
         /// <summary>
         /// gate guards state, worker, stopRequested, disposed, signalDisposed and
@@ -691,26 +691,24 @@ namespace Evtebex.HB160.Serial
 
         private void PublishStateChange(SerialStateChangedEventArgs stateChange)
         {
-            var eventArgs = stateChange;
-            if (eventArgs == null)
+            if (stateChange == null)
                 return;
 
-            DispatchCallback(() => listenerStateChanged.Invoke(eventArgs), reportFailure: true);
+            DispatchCallback(() => listenerStateChanged.Invoke(stateChange), reportFailure: true);
         }
 
         // Unity 适配层可将可选 dispatcher 设为只切到主线程执行。Unity callback 异常会被内部记录。
         private void DispatchCallback(Action callback, bool reportFailure)
         {
-            var safeCallback = callback;
             try
             {
                 // The dispatcher is read once per callback, so changing it affects only later
                 // events.
                 var dispatcher = CallbackDispatcher;
                 if (dispatcher == null)
-                    InvokeCallback(safeCallback, reportFailure);
+                    InvokeCallback(callback, reportFailure);
                 else
-                    dispatcher(() => InvokeCallback(safeCallback, reportFailure));
+                    dispatcher(() => InvokeCallback(callback, reportFailure));
             }
             catch (Exception exception)
             {
@@ -829,13 +827,13 @@ namespace Evtebex.HB160.Serial
                 throw new ObjectDisposedException(nameof(SerialDevice));
         }
 
-        private sealed partial class SendRequest : IDisposable
+        private sealed class SendRequest : IDisposable
         {
             internal readonly byte[] Payload;
             private readonly object attemptGate = new object();
-            private readonly System.Threading.CancellationToken cancellationToken;
+            private readonly CancellationToken cancellationToken;
             private readonly Action onWriteStarted;
-            private readonly System.Threading.CancellationTokenRegistration registration;
+            private readonly CancellationTokenRegistration registration;
             private bool started;
             /// <summary>
             /// Continuations are forced to run asynchronously, so completing the task on the worker
@@ -844,7 +842,7 @@ namespace Evtebex.HB160.Serial
             internal readonly TaskCompletionSource<bool> completion =
                 new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            internal SendRequest(byte[] data, System.Threading.CancellationToken cancellationToken, Action onWriteStarted)
+            internal SendRequest(byte[] data, CancellationToken cancellationToken, Action onWriteStarted)
             {
                 Payload = data;
                 this.cancellationToken = cancellationToken;
