@@ -82,7 +82,7 @@ internal sealed class CommandDispatcher : IDisposable
     {
         this.transport = transport ?? throw new ArgumentNullException(nameof(transport));
         this.clock = clock ?? throw new ArgumentNullException(nameof(clock));
-        parser = new PacketFramer(4096);
+        parser = new PacketFramer(ProtocolConstants.DefaultMaximumPacketLength);
         parser.PowerOnSignalReceived += HandlePowerOnSignal;
         transportClosed = !transport.IsOpen;
         if (transport.IsOpen)

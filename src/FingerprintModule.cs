@@ -36,7 +36,7 @@ internal sealed class FingerprintModule : IDisposable
     /// 使用广播地址 0xFFFFFFFF 创建模块。
     /// </summary>
     internal FingerprintModule(IFingerprintTransport transport)
-        : this(transport, 0xFFFFFFFF)
+        : this(transport, ProtocolConstants.DefaultDeviceAddress)
     {
     }
 
@@ -124,7 +124,7 @@ internal sealed class FingerprintModule : IDisposable
     /// <summary>
     /// 校验模块密码。
     /// </summary>
-    public Task<FingerprintResult> VerifyPasswordAsync(uint password = 0, CancellationToken cancellationToken = default)
+    public Task<FingerprintResult> VerifyPasswordAsync(uint password = ProtocolConstants.DefaultPassword, CancellationToken cancellationToken = default)
     {
         // 模块密码为 uint32，手册采用高位在前传输；这里固定编码，避免随机器字节序
         // 变化改变物理线路内容。

@@ -32,18 +32,18 @@ internal static class PacketBuilder
         // 4096; for example, a command with two parameter bytes has a 3-byte payload, a length of
         // 5 and a 14-byte packet.
         var packetLength = checked(payload.Length + 2);
-        if (packetLength < 3 || packetLength > 4096)
+        if (packetLength < ProtocolConstants.MinimumPacketLength || packetLength > ProtocolConstants.DefaultMaximumPacketLength)
         {
             throw new ArgumentOutOfRangeException(nameof(payload), payload.Length, "协议包长度超出允许范围。");
         }
 
-        var packet = new byte[9 + packetLength];
-        packet[0] = 0xEF;
-        packet[1] = 0x01;
+        var packet = new byte[ProtocolConstants.FixedPrefixLength + packetLength];
+        packet[0] = ProtocolConstants.HeaderHigh;
+        packet[1] = ProtocolConstants.HeaderLow;
         BigEndianConverter.WriteUInt32BigEndian(packet.AsSpan(2, 4), deviceAddress);
         packet[6] = (byte)packetType;
         BigEndianConverter.WriteUInt16BigEndian(packet.AsSpan(7, 2), (ushort)packetLength);
-        payload.CopyTo(packet.AsSpan(9));
+        payload.CopyTo(packet.AsSpan(ProtocolConstants.FixedPrefixLength));
 
         // The checksum covers the type byte, both length bytes and the payload, the same range
         // PacketChecksum.Validate recomputes.

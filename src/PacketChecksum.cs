@@ -20,13 +20,14 @@ internal static class PacketChecksum
     public static bool Validate(ReadOnlySpan<byte> packet)
     {
         if (packet.Length < 12) return false;
-        if (packet[0] != 0xEF ||
-            packet[1] != 0x01) return false;
+        if (packet[0] != ProtocolConstants.HeaderHigh ||
+            packet[1] != ProtocolConstants.HeaderLow) return false;
 
         var payloadLength = BigEndianConverter.ReadUInt16BigEndian(packet.Slice(7, 2));
         // The declared length covers the payload plus the two checksum bytes, so the 12-byte
         // minimum is 9 header bytes plus a length of 3.
-        if (payloadLength < 3 || packet.Length != 9 + payloadLength) return false;
+        if (payloadLength < ProtocolConstants.MinimumPacketLength ||
+            packet.Length != ProtocolConstants.FixedPrefixLength + payloadLength) return false;
 
         var expected = Calculate(packet.Slice(6, 1 + payloadLength));
         var actual = BigEndianConverter.ReadUInt16BigEndian(packet.Slice(packet.Length - 2, 2));

@@ -21,9 +21,9 @@ internal sealed class PacketFramer
     /// The declared length covers the data plus the two checksum bytes, so a limit below 3 could
     /// not admit even one data byte. Lengths above the limit are rejected rather than waited for.
     /// </summary>
-    public PacketFramer(ushort maximumPacketLength = 4096)
+    public PacketFramer(ushort maximumPacketLength = ProtocolConstants.DefaultMaximumPacketLength)
     {
-        if (maximumPacketLength < 3)
+        if (maximumPacketLength < ProtocolConstants.MinimumPacketLength)
         {
             throw new ArgumentOutOfRangeException(nameof(maximumPacketLength), maximumPacketLength, "最大包长度不得小于协议最小长度。");
         }
@@ -81,7 +81,7 @@ internal sealed class PacketFramer
                 // With no header present, the last byte is kept if it is 0xEF, because it may be
                 // the first half of a header split across two Append calls. Everything else is
                 // discarded.
-                int removeCount = buffer[buffer.Count - 1] == 0xEF ? 1 : 0;
+                int removeCount = buffer[buffer.Count - 1] == ProtocolConstants.HeaderHigh ? 1 : 0;
                 ConsumePowerSignals(buffer.Count - removeCount);
                 return;
             }
@@ -95,7 +95,7 @@ internal sealed class PacketFramer
             }
 
             // Nine bytes are needed before the length field can be read.
-            if (buffer.Count < 9)
+            if (buffer.Count < ProtocolConstants.FixedPrefixLength)
             {
                 return;
             }
@@ -103,20 +103,20 @@ internal sealed class PacketFramer
             // Example: length bytes 0x00 0x03 give 3, so the frame totals 12 bytes and carries 1
             // data byte.
             ushort declaredPacketLength = (ushort)((buffer[7] << 8) | buffer[8]);
-            if (declaredPacketLength < 3 || declaredPacketLength > maximumPacketLength)
+            if (declaredPacketLength < ProtocolConstants.MinimumPacketLength || declaredPacketLength > maximumPacketLength)
             {
                 RaiseError(new ProtocolErrorInfo(
                     FingerprintError.InvalidPacketLength,
                     $"协议包长度 {declaredPacketLength} 超出允许范围。",
                     declaredPacketLength,
-                    SnapshotBuffer(9)));
+                    SnapshotBuffer(ProtocolConstants.FixedPrefixLength)));
                 // Only the first byte is removed, not the whole claimed frame, so the next search
                 // can resynchronise on a real header inside the rejected region.
                 buffer.RemoveAt(0);
                 continue;
             }
 
-            int totalLength = 9 + declaredPacketLength;
+            int totalLength = ProtocolConstants.FixedPrefixLength + declaredPacketLength;
             if (buffer.Count < totalLength)
             {
                 return;
@@ -154,7 +154,7 @@ internal sealed class PacketFramer
             // from the last two bytes of the frame.
             int dataLength = declaredPacketLength - 2;
             byte[] data = new byte[dataLength];
-            Array.Copy(rawPacket, 9, data, 0, dataLength);
+            Array.Copy(rawPacket, ProtocolConstants.FixedPrefixLength, data, 0, dataLength);
 
             FingerprintPacket packet = new FingerprintPacket(
                 BigEndianConverter.ReadUInt32BigEndian(rawPacket.AsSpan(2, 4)),
@@ -175,8 +175,8 @@ internal sealed class PacketFramer
         // Stops one short of the end so the second header byte can always be read.
         for (int index = 0; index < buffer.Count - 1; index++)
         {
-            if (buffer[index] == 0xEF &&
-                buffer[index + 1] == 0x01)
+            if (buffer[index] == ProtocolConstants.HeaderHigh &&
+                buffer[index + 1] == ProtocolConstants.HeaderLow)
             {
                 return index;
             }
@@ -193,7 +193,7 @@ internal sealed class PacketFramer
     {
         for (int index = 0; index < count; index++)
         {
-            if (buffer[index] == 0x55)
+            if (buffer[index] == ProtocolConstants.PowerOnSignal)
             {
                 PowerOnSignalReceived?.Invoke();
             }
@@ -225,12 +225,12 @@ internal sealed class PacketFramer
     {
         switch (typeValue)
         {
-            case 0x01:
-            case 0x02:
-            case 0x07:
+            case (byte)FingerprintPacketType.Command:
+            case (byte)FingerprintPacketType.Data:
+            case (byte)FingerprintPacketType.Acknowledge:
                 return true;
             default:
-                return typeValue == 0x08;
+                return typeValue == (byte)FingerprintPacketType.EndData;
         }
     }
 }

@@ -742,7 +742,7 @@ namespace Evtebex.HB160.Fingerprint
         /// <summary>
         /// 验证设备密码。
         /// </summary>
-        public static Task<FingerprintResult> VerifyPasswordAsync(uint password = 0, CancellationToken cancellationToken = default)
+        public static Task<FingerprintResult> VerifyPasswordAsync(uint password = ProtocolConstants.DefaultPassword, CancellationToken cancellationToken = default)
         {
             // The password defaults to 0 and is passed unchanged; this facade does not check it.
             return GetDevice().System.VerifyPasswordAsync(password, cancellationToken);

@@ -36,7 +36,7 @@ namespace Evtebex.HB160.Fingerprint
                 return false;
             }
 
-            if (packet[0] != 0xEF || packet[1] != 0x01)
+            if (packet[0] != FingerprintProtocolConstants.HeaderHigh || packet[1] != FingerprintProtocolConstants.HeaderLow)
             {
                 return false;
             }
@@ -44,7 +44,8 @@ namespace Evtebex.HB160.Fingerprint
             ushort declaredPacketLength = FingerprintEndian.ReadUInt16BigEndian(packet.Slice(7, 2));
             // The declared length counts the payload plus the 2-byte checksum, so the whole frame
             // is exactly 9 bytes longer.
-            if (declaredPacketLength < 3 || packet.Length != 9 + declaredPacketLength)
+            if (declaredPacketLength < FingerprintProtocolConstants.MinimumPacketLength ||
+                packet.Length != FingerprintProtocolConstants.FixedPrefixLength + declaredPacketLength)
             {
                 return false;
             }

@@ -39,7 +39,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             m_Transport = transport ?? throw new ArgumentNullException(nameof(transport));
             m_Clock = clock ?? throw new ArgumentNullException(nameof(clock));
-            m_Parser = new FingerprintPacketParser(4096);
+            m_Parser = new FingerprintPacketParser(FingerprintProtocolConstants.DefaultMaximumPacketLength);
             m_Parser.PowerOnSignalReceived += HandlePowerOnSignal;
             m_ClosedObserved = !transport.IsOpen;
             if (transport.IsOpen)

@@ -39,7 +39,7 @@ namespace Evtebex.HB160.Fingerprint
         /// The public constructor always creates a new SerialFingerprintTransport. 0xFFFFFFFF is
         /// passed through unchanged as the device address.
         /// </summary>
-        public FingerprintDevice(uint deviceAddress = 0xFFFFFFFF)
+        public FingerprintDevice(uint deviceAddress = ProtocolConstants.DefaultDeviceAddress)
             : this(new SerialFingerprintTransport(), deviceAddress)
         {
         }
@@ -49,7 +49,7 @@ namespace Evtebex.HB160.Fingerprint
         /// command channel, and the monitor sends its commands only through the recognition
         /// service.
         /// </summary>
-        internal FingerprintDevice(IFingerprintTransport transport, uint deviceAddress = 0xFFFFFFFF)
+        internal FingerprintDevice(IFingerprintTransport transport, uint deviceAddress = ProtocolConstants.DefaultDeviceAddress)
         {
             this.transport = transport ?? throw new ArgumentNullException(nameof(transport));
             commandChannel = new FingerprintModule(transport, deviceAddress);

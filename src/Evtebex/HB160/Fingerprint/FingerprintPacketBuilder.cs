@@ -37,18 +37,19 @@ namespace Evtebex.HB160.Fingerprint
             // example, a command with four parameter bytes has a 5-byte payload, a declared length
             // of 7 and a 16-byte frame.
             int declaredLength = checked(payload.Length + 2);
-            if (declaredLength < 3 || declaredLength > 4096)
+            if (declaredLength < FingerprintProtocolConstants.MinimumPacketLength ||
+                declaredLength > FingerprintProtocolConstants.DefaultMaximumPacketLength)
             {
                 throw new ArgumentOutOfRangeException(nameof(payload), payload.Length, "协议包长度超出允许范围。");
             }
 
-            byte[] packet = new byte[9 + declaredLength];
-            packet[0] = 0xEF;
-            packet[1] = 0x01;
+            byte[] packet = new byte[FingerprintProtocolConstants.FixedPrefixLength + declaredLength];
+            packet[0] = FingerprintProtocolConstants.HeaderHigh;
+            packet[1] = FingerprintProtocolConstants.HeaderLow;
             FingerprintEndian.WriteUInt32BigEndian(packet.AsSpan(2, 4), deviceAddress);
             packet[6] = (byte)packetType;
             FingerprintEndian.WriteUInt16BigEndian(packet.AsSpan(7, 2), (ushort)declaredLength);
-            payload.CopyTo(packet.AsSpan(9));
+            payload.CopyTo(packet.AsSpan(FingerprintProtocolConstants.FixedPrefixLength));
 
             // The checksum is written last, over the type, length and payload already in place.
             ushort checksum = FingerprintChecksum.Calculate(packet.AsSpan(6, declaredLength + 1));

@@ -24,9 +24,9 @@ namespace Evtebex.HB160.Fingerprint
         /// The default of 4096 matches the builder's limit; values below 3 are rejected because no
         /// frame can declare less.
         /// </summary>
-        public FingerprintPacketParser(ushort maximumPacketLength = 4096)
+        public FingerprintPacketParser(ushort maximumPacketLength = FingerprintProtocolConstants.DefaultMaximumPacketLength)
         {
-            if (maximumPacketLength < 3)
+            if (maximumPacketLength < FingerprintProtocolConstants.MinimumPacketLength)
             {
                 throw new ArgumentOutOfRangeException(nameof(maximumPacketLength), maximumPacketLength, "最大包长度不得小于协议最小长度。");
             }
@@ -75,7 +75,7 @@ namespace Evtebex.HB160.Fingerprint
                 if (headerIndex < 0)
                 {
                     // 保留最后一个 0xEF，以便与下一次接收到的 0x01 组成包头。
-                    int preservedTail = m_Buffer[m_Buffer.Count - 1] == 0xEF ? 1 : 0;
+                    int preservedTail = m_Buffer[m_Buffer.Count - 1] == FingerprintProtocolConstants.HeaderHigh ? 1 : 0;
                     ProcessNoise(m_Buffer.Count - preservedTail);
                     return;
                 }
@@ -90,15 +90,15 @@ namespace Evtebex.HB160.Fingerprint
                 }
 
                 // Nine bytes are needed before the length field at indices 7 and 8 can be read.
-                if (m_Buffer.Count < 9)
+                if (m_Buffer.Count < FingerprintProtocolConstants.FixedPrefixLength)
                 {
                     return;
                 }
 
                 ushort packetLength = (ushort)((m_Buffer[7] << 8) | m_Buffer[8]);
-                if (packetLength < 3 || packetLength > m_MaximumPacketLength)
+                if (packetLength < FingerprintProtocolConstants.MinimumPacketLength || packetLength > m_MaximumPacketLength)
                 {
-                    ReportProtocolError(new FingerprintProtocolError(FingerprintError.InvalidPacketLength, $"协议包长度 {packetLength} 超出允许范围。", packetLength, CopyCandidate(9)));
+                    ReportProtocolError(new FingerprintProtocolError(FingerprintError.InvalidPacketLength, $"协议包长度 {packetLength} 超出允许范围。", packetLength, CopyCandidate(FingerprintProtocolConstants.FixedPrefixLength)));
                     // Only one byte is dropped, not the whole claimed frame, so the search can
                     // resync on a real header that starts inside the bad bytes.
                     m_Buffer.RemoveAt(0);
@@ -107,7 +107,7 @@ namespace Evtebex.HB160.Fingerprint
 
                 // For example, a declared length of 3 needs 12 buffered bytes before the frame can
                 // be checked.
-                int totalLength = 9 + packetLength;
+                int totalLength = FingerprintProtocolConstants.FixedPrefixLength + packetLength;
                 if (m_Buffer.Count < totalLength)
                 {
                     return;
@@ -136,7 +136,7 @@ namespace Evtebex.HB160.Fingerprint
                 // checksum.
                 int parameterLength = packetLength - 2;
                 byte[] parameters = new byte[parameterLength];
-                Array.Copy(packetBytes, 9, parameters, 0, parameterLength);
+                Array.Copy(packetBytes, FingerprintProtocolConstants.FixedPrefixLength, parameters, 0, parameterLength);
                 var packet = new FingerprintPacket(
                     FingerprintEndian.ReadUInt32BigEndian(packetBytes.AsSpan(2, 4)),
                     (FingerprintPacketType)packetBytes[6],
@@ -157,7 +157,7 @@ namespace Evtebex.HB160.Fingerprint
             // buffer; a lone trailing 0xEF is not a match.
             for (int i = 0; i < m_Buffer.Count - 1; i++)
             {
-                if (m_Buffer[i] == 0xEF && m_Buffer[i + 1] == 0x01)
+                if (m_Buffer[i] == FingerprintProtocolConstants.HeaderHigh && m_Buffer[i + 1] == FingerprintProtocolConstants.HeaderLow)
                 {
                     return i;
                 }
@@ -170,7 +170,7 @@ namespace Evtebex.HB160.Fingerprint
         {
             for (int i = 0; i < count; i++)
             {
-                if (m_Buffer[i] == 0x55)
+                if (m_Buffer[i] == FingerprintProtocolConstants.PowerOnSignal)
                 {
                     PowerOnSignalReceived?.Invoke();
                 }

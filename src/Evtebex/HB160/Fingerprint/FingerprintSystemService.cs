@@ -15,7 +15,7 @@ namespace Evtebex.HB160.Fingerprint
         internal FingerprintSystemService(FingerprintModule commands) : base(commands) { }
 
         public Task<FingerprintResult> HandshakeAsync(CancellationToken cancellationToken = default) => Commands.HandshakeAsync(cancellationToken);
-        public Task<FingerprintResult> VerifyPasswordAsync(uint password = 0, CancellationToken cancellationToken = default) => Commands.VerifyPasswordAsync(password, cancellationToken);
+        public Task<FingerprintResult> VerifyPasswordAsync(uint password = ProtocolConstants.DefaultPassword, CancellationToken cancellationToken = default) => Commands.VerifyPasswordAsync(password, cancellationToken);
         public Task<FingerprintResult<FingerprintModuleParameters>> ReadSystemParametersAsync(CancellationToken cancellationToken = default) => Commands.ReadSystemParametersAsync(cancellationToken);
 
         public async Task<FingerprintResult<byte[]>> GetChipSerialNumberAsync(CancellationToken cancellationToken = default)
