@@ -66,7 +66,7 @@ internal sealed class CommandDispatcher : IDisposable
     private ExecutorState state;
     private bool transportClosed;
     private bool commandTerminationBegun;
-    private bool transportViewInvalid;
+    private bool powerOnDetected;
     private bool commandsCancelled;
     private int activeCommandCount;
     private int generation;
@@ -273,7 +273,7 @@ internal sealed class CommandDispatcher : IDisposable
         }
     }
 
-    private FingerprintResult<FingerprintPacket> InvalidateTransportView(ActiveCommand pending)
+    private FingerprintResult<FingerprintPacket> EnterDesynchronized(ActiveCommand pending)
     {
         ActiveCommand current;
         CancellationTokenSource currentStopCts;
@@ -393,7 +393,7 @@ internal sealed class CommandDispatcher : IDisposable
                 {
                     // 原命令可能仍在串口写入中；必须在通知调用方
                     // 之前完成该写入与传输层关闭。
-                    InvalidateTransportView(pending);
+                    EnterDesynchronized(pending);
                     await DesyncTask.ConfigureAwait(false);
                 }
 
@@ -489,7 +489,7 @@ internal sealed class CommandDispatcher : IDisposable
 
                     if (pending != null && pending.IsWritten)
                     {
-                        return InvalidateTransportView(pending);
+                        return EnterDesynchronized(pending);
                     }
 
                     return FinishCallerCancellation(callerCancellation, deadline, session);
@@ -503,7 +503,7 @@ internal sealed class CommandDispatcher : IDisposable
                     }
 
                     return pending != null && pending.IsWritten
-                        ? InvalidateTransportView(pending)
+                        ? EnterDesynchronized(pending)
                         : FingerprintResult<FingerprintPacket>.Fail(
                             FingerprintError.WriteFailed,
                             "命令写入失败。",
@@ -543,9 +543,9 @@ internal sealed class CommandDispatcher : IDisposable
                 return;
             }
 
-            transportViewInvalid = false;
+            powerOnDetected = false;
             parser.Append(data);
-            if (transportViewInvalid)
+            if (powerOnDetected)
             {
                 // 回调中途失效时，已解析的旧命令帧不得继续完成当前命令。
                 // 数据缓冲会在关闭和重建端口时统一清空。
@@ -585,9 +585,9 @@ internal sealed class CommandDispatcher : IDisposable
             }
         }
 
-        if (transportViewInvalid)
+        if (powerOnDetected)
         {
-            InvalidateTransportView(failedCommand);
+            EnterDesynchronized(failedCommand);
             return;
         }
 
@@ -604,7 +604,7 @@ internal sealed class CommandDispatcher : IDisposable
 
     private void HandlePowerOnSignal()
     {
-        transportViewInvalid = true;
+        powerOnDetected = true;
     }
 
     private void HandleTransportOpened()
