@@ -1,7 +1,7 @@
 /*
- * One test a job, through FingerprintApi and FingerprintModuleManager driven by the Unity
- * stand-in's lifecycle, over a socat pseudo-terminal to the module stand-in. They share the static
- * API, so they run in one collection, one after another.
+ * One test for each thing the SDK does, through FingerprintApi and FingerprintModuleManager
+ * driven by the Unity stand-in's lifecycle, over a socat pseudo-terminal to the module stand-in.
+ * They share the static API, so they run in one collection, one after another.
  */
 using System;
 using System.Linq;

@@ -1,5 +1,5 @@
 /*
- * The command rules the jobs rest on, over LoopbackTransport: CommandDispatcher's deadlines,
+ * The command rules the SDK rests on, over LoopbackTransport: CommandDispatcher's deadlines,
  * ignored replies, cancellation before and after the write and the power-on byte, and the
  * auto-identify monitor's loop.
  */

@@ -1,5 +1,5 @@
 /*
- * The protocol rules every job rests on: how PacketBuilder frames a command, how PacketFramer
+ * The protocol rules every command rests on: how PacketBuilder frames a command, how PacketFramer
  * reassembles and filters a byte stream, and how system parameters are decoded.
  */
 using System;
