@@ -5,7 +5,6 @@
  * only format text and pass it to Write.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using UnityEngine;

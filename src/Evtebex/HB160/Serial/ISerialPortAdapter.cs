@@ -3,10 +3,6 @@
  * and disposed.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Ports;
-
 
 namespace Evtebex.HB160.Serial
 {

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO.Ports;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
