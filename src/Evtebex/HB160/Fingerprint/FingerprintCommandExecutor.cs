@@ -93,13 +93,13 @@ namespace Evtebex.HB160.Fingerprint
 
         internal Task<FingerprintResult> CancelCurrentAsync(
             uint deviceAddress, CancellationToken cancellationToken) =>
-            CancelSpecialAsync(deviceAddress, cancellationToken, false);
+            CancelCurrentCommandAsync(deviceAddress, cancellationToken, false);
 
         internal Task<FingerprintResult> CancelAllAsync(
             uint deviceAddress, CancellationToken cancellationToken) =>
-            CancelSpecialAsync(deviceAddress, cancellationToken, true);
+            CancelCurrentCommandAsync(deviceAddress, cancellationToken, true);
 
-        private async Task<FingerprintResult> CancelSpecialAsync(
+        private async Task<FingerprintResult> CancelCurrentCommandAsync(
             uint deviceAddress, CancellationToken cancellationToken, bool cancelAll)
         {
             CancellationTokenSource previousSession = null;
@@ -112,7 +112,7 @@ namespace Evtebex.HB160.Fingerprint
                 if (active == null && !cancelAll)
                     return FingerprintResult.Ok("当前没有活动命令。");
                 m_CancelAllInProgress = true;
-                if (active != null) active.SpecialCancelRequested = true;
+                if (active != null) active.CancelRequested = true;
                 if (cancelAll)
                 {
                     previousSession = m_SessionCancellation;
@@ -263,7 +263,7 @@ namespace Evtebex.HB160.Fingerprint
                         .ConfigureAwait(false);
                     active.WriteFinished.TrySetResult(true);
 
-                    if (active.SpecialCancelRequested)
+                    if (active.CancelRequested)
                     {
                         return await active.Completion.Task
                             .ConfigureAwait(false);
@@ -275,7 +275,7 @@ namespace Evtebex.HB160.Fingerprint
                 catch (OperationCanceledException)
                 {
                     active?.WriteFinished.TrySetResult(true);
-                    if (active != null && active.SpecialCancelRequested)
+                    if (active != null && active.CancelRequested)
                         return await active.Completion.Task.ConfigureAwait(false);
                     if (active != null && active.WriteStarted)
                         return EnterDesynchronized(active);
@@ -284,7 +284,7 @@ namespace Evtebex.HB160.Fingerprint
                 catch (Exception ex)
                 {
                     active?.WriteFinished.TrySetResult(true);
-                    if (active != null && active.SpecialCancelRequested)
+                    if (active != null && active.CancelRequested)
                         return await active.Completion.Task.ConfigureAwait(false);
                     if (active != null && active.WriteStarted)
                         return EnterDesynchronized(active);
@@ -483,7 +483,7 @@ namespace Evtebex.HB160.Fingerprint
                 else while (m_Parser.TryReadPacket(out FingerprintPacket packet))
                 {
                     if (m_ActiveCommand == null ||
-                        m_ActiveCommand.SpecialCancelRequested ||
+                        m_ActiveCommand.CancelRequested ||
                         !m_ActiveCommand.WriteStarted ||
                         packet.PacketType != FingerprintPacketType.Acknowledge ||
                         packet.DeviceAddress != m_ActiveCommand.DeviceAddress ||
@@ -628,7 +628,7 @@ namespace Evtebex.HB160.Fingerprint
             internal FingerprintCommand Command { get; }
             internal int Generation { get; }
             internal bool WriteStarted { get; set; }
-            internal volatile bool SpecialCancelRequested;
+            internal volatile bool CancelRequested;
             internal CancellationTokenSource Cancellation { get; }
             internal TaskCompletionSource<FingerprintResult<FingerprintPacket>>
                 Completion { get; }
